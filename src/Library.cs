@@ -44,7 +44,7 @@ public sealed class Library
 		{
 			// Only when the saved copy reads and holds a wallpapers array is it returned flagged
 			// offline; otherwise the original network or parse error is rethrown.
-			try { if (JsonSerializer.Deserialize<WallpaperList>(File.ReadAllText(ListCache))?.wallpapers is { } c) return (c, true); } catch { }
+			try { if (JsonSerializer.Deserialize<WallpaperList>(File.ReadAllText(ListCache))?.wallpapers is { } c) return (c.Where(w => !string.IsNullOrEmpty(w.filename)).ToList(), true); } catch { }
 			throw;
 		}
 	}

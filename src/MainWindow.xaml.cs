@@ -208,7 +208,7 @@ public partial class MainWindow : Window
         // DataContextChanged starts only one fetch.
         if (w is null || w.ThumbRequested) return;
         w.ThumbRequested = true;
-        try { w.Thumb = await _engine.Library.ThumbAsync(w); }
+        try { w.Thumb = await _engine.Library.ThumbAsync(w, 480); }
         catch { w.ThumbRequested = false; }
     }
 
