@@ -93,9 +93,9 @@ public sealed class Engine
 
     private async Task CountdownAsync(CancellationToken ct)
     {
-        // The delay is awaited on the thread that started the countdown, so on the window's own
-        // thread DesktopChanged reaches the window there. The due time is read again after each
-        // wait, since a wallpaper set by hand moves LastChange.
+        // The delay is awaited on the thread that started the countdown, so DesktopChanged reaches
+        // the window on its own thread. The due time is read again after each wait, since a
+        // wallpaper set by hand moves LastChange.
         while (Settings.ShuffleMinutes > 0)
         {
             var wait = Settings.LastChange.AddMinutes(Settings.ShuffleMinutes) - DateTime.Now;
