@@ -420,11 +420,13 @@ public partial class MainWindow : Window
     private async void PreviewSet_Click(object sender, RoutedEventArgs e)
     {
         if (_previewing is null) return;
+        var w = _previewing;
         PreviewSet.IsEnabled = false;
-        try { await _engine.SetAsync(_previewing, _targetScreen); }
+        try { await _engine.SetAsync(w, _targetScreen); }
         finally { PreviewSet.IsEnabled = true; }
-        // The preview may have been closed during the await, which leaves _previewing null.
-        if (_previewing is not null) PreviewMeta.Text = _previewing.Resolution + "  ·  " + _previewing.CategoryLabel + "  ·  on your desktop now";
+        // The preview may have been closed, or stepped to another wallpaper, during the await;
+        // only the wallpaper that was set is labelled as on the desktop.
+        if (ReferenceEquals(_previewing, w)) PreviewMeta.Text = w.Resolution + "  ·  " + w.CategoryLabel + "  ·  on your desktop now";
     }
 
     private void PreviewFav_Click(object sender, RoutedEventArgs e)
