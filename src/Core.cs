@@ -193,7 +193,7 @@ public sealed class Settings
     {
         // Any read or parse failure, or a file holding JSON null, yields default settings instead
         // of throwing.
-        try { if (File.Exists(FilePath)) return JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath), (JsonSerializerOptions?)null) ?? new Settings(); }
+        try { if (File.Exists(FilePath)) return JsonSerializer.Deserialize<Settings>(File.ReadAllText(FilePath)) ?? new Settings(); }
         catch { }
         return new Settings();
     }
