@@ -283,8 +283,7 @@ public partial class MainWindow : Window
         try
         {
             var file = await _engine.Library.PictureAsync(w);
-            var source = await Task.Run(() => Library.Decode(file, 1600));
-            BannerImage.ImageSource = source;
+            BannerImage.ImageSource = await Task.Run(() => Library.Decode(file, 1600));
             BannerImage.BeginAnimation(Brush.OpacityProperty, new DoubleAnimation(0.35, 1, TimeSpan.FromMilliseconds(500))
                 { EasingFunction = new QuadraticEase() });
         }
@@ -372,9 +371,8 @@ public partial class MainWindow : Window
         {
             ($"All {_screens.Count} screens", _targetScreen is null, () => { _targetScreen = null; PreviewScreenText.Text = $"All {_screens.Count} screens"; }),
         };
-        foreach (var s in _screens)
+        foreach (var screen in _screens)
         {
-            var screen = s;
             items.Add((screen.Label, ReferenceEquals(_targetScreen, screen), () => { _targetScreen = screen; PreviewScreenText.Text = $"Screen {screen.Index + 1}"; }));
         }
         Menu(PreviewScreen, items);
